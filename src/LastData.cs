@@ -13,6 +13,7 @@ namespace VNExtConnector
         public string File { get; set; }
         public string Folder { get; set; }
         private const string LAST_DIR = "last";
+        public const string LastFolderFilter = ""; // As a base name, every XML file in the last folder.
         /// <summary>
         /// The last data for a base file sits in a "last" subfolder beside it under the same file
         /// name, e.g. out/a.xml maps to out/last/a.xml.
