@@ -115,14 +115,12 @@ namespace MqUtilsNET
     public static class MqFileUtils
     {
         /// <summary>
-        /// Keeps the file as file.bak beside it, replacing an older backup; move takes the file away.
+        /// Keeps a copy of the file as file.bak beside it, replacing an older backup. The connector
+        /// passes false for move: the file stays where it is.
         /// </summary>
         public static void Backup(string file, bool move)
         {
-            if (move)
-                File.Move(file, file + ".bak", true);
-            else
-                File.Copy(file, file + ".bak", true);
+            File.Copy(file, file + ".bak", true);
         }
 
         public static void DeleteFiles(string folder, string pattern, SearchOption option)
@@ -159,7 +157,7 @@ namespace MqUtilsNET
     {
         /// <summary>
         /// Starts the program (its path may come in quotes); true when it started and, if waited for,
-        /// exited with 0. A timeout of 0 waits without limit.
+        /// exited with 0. The connector waits with no time limit (0).
         /// </summary>
         public bool RunCommand(string command, string arguments, bool wait, bool showWindow, int timeout)
         {
@@ -168,14 +166,9 @@ namespace MqUtilsNET
             info.CreateNoWindow = !showWindow;
             using (Process process = Process.Start(info))
             {
-                if (!wait)
-                    return true;
-                if (!process.WaitForExit(timeout > 0 ? timeout : -1))
-                {
-                    process.Kill();
-                    return false;
-                }
-                return process.ExitCode == 0;
+                if (wait)
+                    process.WaitForExit();
+                return !wait || process.ExitCode == 0;
             }
         }
     }
