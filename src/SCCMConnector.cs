@@ -25,8 +25,16 @@ namespace VNExtConnector
         public SCCMConnector(ExtConnectorConfiguration config, DataTable dtQueryRules) : base(config, dtQueryRules)
         {
             // Runs in the constructor, so the installed-software row check hits the database as
-            // soon as the connector is created.
-            SwitchRulesIfNeeded(config.ConnectorPath, Source);
+            // soon as the connector is created. When the source can't be reached the given rules
+            // stay, and OnBeforeQueryData asks for the settings.
+            try
+            {
+                SwitchRulesIfNeeded(config.ConnectorPath, Source);
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+            }
         }
 
         public static bool IsConnectorOfType(DataTable dtExportRules)

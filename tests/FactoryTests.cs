@@ -53,6 +53,12 @@ namespace VNExtConnector.Tests
                         Assert.IsType(type, connector);
                         Assert.Equal(source.Folder, connector.Configuration.Settings.Source.Location);
                     }
+
+                    // An unreachable source still gets its connector, which then asks for the settings.
+                    config.Settings.Source.Name = "missing.db";
+                    config.SaveToFile();
+                    TestConnector.Rules("Name AS tSID", "v_R_System", "out.xml").DataSet.WriteXml(Path.Combine(AppFolder, "VNExportRules.xml"));
+                    Assert.IsType<SCCMConnector>(SQLQueryFilesExternalDataConnectorFactory.GetDataConnector());
                 });
             }
         }
