@@ -107,7 +107,7 @@ namespace VNExtConnector
 
         /// <summary>
         /// Runs one range: save it to a temp file, compare it with the last data for the same
-        /// range, upload only what changed, then make the temp file the new last data.
+        /// range, upload only what changed, then, once uploaded, make the temp file the new last data.
         /// changedEntities stays 0 when nothing is returned or the comparison is skipped.
         /// </summary>
         private void QueryAndTransferRange(SQLStatement sql, VNDataStore dsSrc, string baseExportFilePath, string uploadServerFolder, int firstInRange, int lastInRange, out int changedEntities, ExtSystemFileTx fileTx)
@@ -132,6 +132,7 @@ namespace VNExtConnector
                     totalVNData.SaveToADOXML(tmpFile, this._mergeToSID, "tSID", "_");
                     LastData lastData = new LastData(outRangeFile);
                     DataSet dsLast = lastData.Get();
+                    bool transferred = true;
                     if (dsLast != null)
                     {
                         MqEventLog.LogInformation($"{nameof(ESA_EntGrpQuery_DiffPerEntity_VarFiles)}.{nameof(QueryAndTransferRange)}, Checking each entity vs Last data to identify changes. Transfer file:{outRangeFile}", MqEventLog.EventLogLevel.Debug);
@@ -155,19 +156,24 @@ namespace VNExtConnector
                             // We need to rewrite the file we are going to transfer
                             string changedFile = baseExportFilePath + DataRangeFile.FileDiffSuffix(firstInRange, lastInRange);
                             totalVNData.SaveToADOXML(changedFile, this._mergeToSID, "tSID", "_");
-                            fileTx.Transfer(changedFile, uploadServerFolder);
+                            transferred = fileTx.Transfer(changedFile, uploadServerFolder);
                         }
                     }
                     else
                     {
                         MqEventLog.LogInformation($"{nameof(ESA_EntGrpQuery_DiffPerEntity_VarFiles)}.{nameof(QueryAndTransferRange)}, No Last data to identify changes. Transfering the full range file:{outRangeFile}", MqEventLog.EventLogLevel.Debug);
-                        // If there is NO! Last file we can't do a differential export
-                        File.Copy(tmpFile, outRangeFile);
-                        fileTx.Transfer(outRangeFile, uploadServerFolder);
+                        // If there is NO! Last file we can't do a differential export. A range file
+                        // left from an earlier run whose upload failed is replaced.
+                        File.Copy(tmpFile, outRangeFile, true);
+                        transferred = fileTx.Transfer(outRangeFile, uploadServerFolder);
                     }
 
-                    // Create the latest last data file used as export
-                    lastData.Create(tmpFile);
+                    // Create the latest last data file used as export, once the range is uploaded:
+                    // after a failed upload the next run compares with the older last data again.
+                    if (transferred)
+                    {
+                        lastData.Create(tmpFile);
+                    }
                     File.Delete(tmpFile);
                 }
                 else

@@ -99,6 +99,7 @@ namespace VNExtConnector
                         endTable.SaveToADOXML(baseExportFilePath, _mergeToSID, "tSID", "_");
 
                     // 4) FTP or local folder copy the file
+                    bool transferred = true;
                     if (Directory.Exists(uploadServerFolder))
                     {
                         // We are copying the file to a different directory.
@@ -115,11 +116,14 @@ namespace VNExtConnector
                     {
                         // Any upload folder that is not an existing local directory is handed to
                         // the file transfer object.
-                        fileTx.Transfer(baseExportFilePath, uploadServerFolder);
+                        transferred = fileTx.Transfer(baseExportFilePath, uploadServerFolder);
                     }
 
-                    // 5) Delete file.
-                    File.Delete(baseExportFilePath);
+                    // 5) Delete file, unless its upload failed: it then stays in the output folder.
+                    if (transferred)
+                    {
+                        File.Delete(baseExportFilePath);
+                    }
                 }
                 else
                 {

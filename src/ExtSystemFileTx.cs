@@ -34,10 +34,12 @@ namespace VNExtConnector
         }
 
         /// <summary>
-        /// Coordinates the transfer to the destination server folder
+        /// Coordinates the transfer to the destination server folder; false when the upload
+        /// failed, and the file is then left where it was.
         /// </summary>
-        public void Transfer(string fileToTransfer, string uploadFolder)
+        public bool Transfer(string fileToTransfer, string uploadFolder)
         {
+            bool isSuccessBOO = false;
             try
             {
                 if (!String.IsNullOrEmpty(fileToTransfer))
@@ -50,7 +52,7 @@ namespace VNExtConnector
                     // The arguments are in curl style: the file is sent as raw body bytes, and the
                     // path is quoted so spaces do not split it.
                     string uploadPars = "--data-binary \"@" + fileToTransfer + "\" \"" + url + "\"";
-                    bool isSuccessBOO = new VNProcess().RunCommand(SurroundQuote(Path.Combine(this._uploadEXEPath, UPLOAD_EXE)), uploadPars, true, false, 0);
+                    isSuccessBOO = new VNProcess().RunCommand(SurroundQuote(Path.Combine(this._uploadEXEPath, UPLOAD_EXE)), uploadPars, true, false, 0);
                     // The file is moved only after a successful upload; a failed upload leaves it
                     // where it was.
                     if (isSuccessBOO)
@@ -63,10 +65,14 @@ namespace VNExtConnector
                             {
                                 Directory.CreateDirectory(folderLastTx);
                             }
-                            // File.Move throws if a file of the same name is already in LastTx;
-                            // Prepare clears the XML files there first.
-                            File.Move(fileToTransfer, Path.Combine(folderLastTx, Path.GetFileName(fileToTransfer)));
+                            // A file of the same name already in LastTx, such as a CSV file that
+                            // Prepare does not clear, is replaced.
+                            File.Move(fileToTransfer, Path.Combine(folderLastTx, Path.GetFileName(fileToTransfer)), true);
                         }
+                    }
+                    else
+                    {
+                        MqEventLog.LogWarning($".{nameof(Transfer)}, The upload of the file {fileToTransfer} to the folder {uploadFolder} failed.");
                     }
                 }
             }
@@ -74,6 +80,7 @@ namespace VNExtConnector
             {
                 MqEventLog.LogError(ex);
             }
+            return isSuccessBOO;
         }
 
         /// <summary>

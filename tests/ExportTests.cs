@@ -45,6 +45,16 @@ namespace VNExtConnector.Tests
                 Assert.Equal(new[] { "tSID,Mail", "Ann,ann@example.org", "\"Bob, Jr.\",bob@example.org" }, File.ReadAllLines(Path.Combine(upload, "users.csv")));
                 Assert.Equal("old", File.ReadAllText(Path.Combine(upload, "users.csv.bak")));
                 Assert.False(File.Exists(Path.Combine(source.Config.OutputPath, "users.csv")));
+
+                // A refused upload keeps the file in the output folder.
+                using (ImportServer server = new ImportServer { Status = 500 })
+                {
+                    source.Config.Settings.VIZORURL = server.Url;
+                    rule.UploadServerFolder = "Import Users";
+                    new ESA_EntGrpQuery_OneFile(source.Config.OutputPath, source.Config.Settings)
+                        .QueryAndTransfer(rule, connector.Source, new ExtSystemFileTx(source.Config.Settings, source.Config.OutputPath), out log);
+                    Assert.True(File.Exists(Path.Combine(source.Config.OutputPath, "users.csv")));
+                }
             }
         }
 
@@ -62,7 +72,12 @@ namespace VNExtConnector.Tests
                 ESA_EntGrpQuery_DiffPerEntity_VarFiles exporter = new ESA_EntGrpQuery_DiffPerEntity_VarFiles(source.Config.OutputPath, source.Config.Settings);
                 ExtSystemFileTx fileTx = new ExtSystemFileTx(source.Config.Settings, source.Config.OutputPath);
 
+                // A refused upload leaves no last data, so the next run sends the whole ranges again.
                 string log;
+                server.Status = 500;
+                exporter.QueryAndTransfer(rule, connector.Source, fileTx, out log);
+                server.Status = 200;
+                server.Received.Clear();
                 exporter.QueryAndTransfer(rule, connector.Source, fileTx, out log);
                 Assert.Equal(new[] { "items.xml_1-100.range.xml", "items.xml_101-200.range.xml" }, server.Received.Select(upload => upload.FN));
                 Assert.True(File.Exists(Path.Combine(source.Config.OutputPath, "last", "items.xml_101-200.range.xml")));

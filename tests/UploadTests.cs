@@ -19,11 +19,11 @@ namespace VNExtConnector.Tests
                 ExtSystemFileTx fileTx = new ExtSystemFileTx(folder.Config.Settings, output);
 
                 server.Status = 500;
-                fileTx.Transfer(file, "Import Users");
+                Assert.False(fileTx.Transfer(file, "Import Users"));
                 Assert.True(File.Exists(file));
 
                 server.Status = 200;
-                fileTx.Transfer(file, "Import Users");
+                Assert.True(fileTx.Transfer(file, "Import Users"));
                 Assert.Equal(("Import Users", "users 1.xml", "<rows/>"), server.Received[1]);
                 Assert.False(File.Exists(file));
                 Assert.True(File.Exists(Path.Combine(output, "LastTx", "users 1.xml")));
