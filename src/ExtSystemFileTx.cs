@@ -39,7 +39,7 @@ namespace VNExtConnector
         /// </summary>
         public bool Transfer(string fileToTransfer, string uploadFolder)
         {
-            bool isSuccessBOO = false;
+            bool isSuccess = false;
             try
             {
                 if (!String.IsNullOrEmpty(fileToTransfer))
@@ -52,12 +52,12 @@ namespace VNExtConnector
                     // The arguments are in curl style: the file is sent as raw body bytes, and the
                     // path is quoted so spaces do not split it.
                     string uploadPars = "--data-binary \"@" + fileToTransfer + "\" \"" + url + "\"";
-                    isSuccessBOO = new VNProcess().RunCommand(SurroundQuote(Path.Combine(this._uploadEXEPath, UPLOAD_EXE)), uploadPars, true, false, 0);
+                    isSuccess = new VNProcess().RunCommand(SurroundQuote(Path.Combine(this._uploadEXEPath, UPLOAD_EXE)), uploadPars, true, false, 0);
                     // The file is moved only after a successful upload; a failed upload leaves it
                     // where it was.
-                    if (isSuccessBOO)
+                    if (isSuccess)
                     {
-                        if (isSuccessBOO && MoveToLastTxFolder)
+                        if (MoveToLastTxFolder)
                         {
                             // Move the file from the output to the LastTx folder to check future changes.
                             string folderLastTx = Path.Combine(this._transferQueuePath, DIR_LAST_TX);
@@ -80,7 +80,7 @@ namespace VNExtConnector
             {
                 MqEventLog.LogError(ex);
             }
-            return isSuccessBOO;
+            return isSuccess;
         }
 
         /// <summary>
