@@ -42,7 +42,7 @@ namespace VNExtConnector
             bool isOfType = false;
             foreach (DataRow row in dtExportRules.Rows)
             {
-                string tSQLFrom = row.Get("tSQLFrom");
+                string tSQLFrom = row.Get(ExtSystemQueryRule.FLD_FROM);
 
                 // Contains is case-sensitive and throws if a row has no tSQLFrom value.
                 if (tSQLFrom.Contains(VW_R_SYSTEM))

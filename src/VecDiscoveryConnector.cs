@@ -30,7 +30,7 @@ namespace VNExtConnector
             bool isOfType = false;
             foreach (DataRow row in dtExportRules.Rows)
             {
-                string tSQLFrom = row.Get("tSQLFrom");
+                string tSQLFrom = row.Get(ExtSystemQueryRule.FLD_FROM);
 
                 if (tSQLFrom.Contains("NODES"))
                 {
