@@ -20,7 +20,7 @@ namespace VNExtConnector
         private ExtConnectorSettings _settings;
         string[] _mergeToSID;
 
-        public ESA_EntGrpQuery_OneFile(string outputPath, MqCenCore.ExtConnectorSettings settings)
+        public ESA_EntGrpQuery_OneFile(string outputPath, ExtConnectorSettings settings)
         {
             _outputPath = outputPath;
             _settings = settings;
@@ -60,8 +60,7 @@ namespace VNExtConnector
                 log = "\t\tQueryAndTransfer query rule " + queryRule.OutputBaseFile + "\n\t\tTotal entities:" + count;
 
                 string exportFile = Path.Combine(_outputPath, queryRule.OutputBaseFile);
-                SQLStatement sql = queryRule.SQLQuery;
-                DoQueryAndTransfer(sql, dsSource, exportFile, queryRule.UploadServerFolder, fileTx);
+                DoQueryAndTransfer(queryRule.SQLQuery, dsSource, exportFile, queryRule.UploadServerFolder, fileTx);
 
                 MqEventLog.LogInformation(log, MqEventLog.EventLogLevel.Information);
             }
@@ -90,7 +89,6 @@ namespace VNExtConnector
                 // place.
                 if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                 {
-                    int recordCount = ds.Tables[0].Rows.Count;
                     VNDataTable endTable = new VNDataTable(ds.Tables[0]);
 
                     if (exportOneFile)

@@ -37,7 +37,7 @@ namespace VNExtConnector
             return dataConnector;
         }
 
-        private static ISQLQueryFilesExternalDataConnector CreateConnector(DataTable dtQueryRules, MqCenCore.ExtConnectorConfiguration config)
+        private static ISQLQueryFilesExternalDataConnector CreateConnector(DataTable dtQueryRules, ExtConnectorConfiguration config)
         {
             ISQLQueryFilesExternalDataConnector connector = null;
             // Both checks run and the second wins, so rules matching both types get a

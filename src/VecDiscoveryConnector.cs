@@ -114,7 +114,7 @@ namespace VNExtConnector
         private void SetupVecDiscoverydb(MqCensusSessionCore session, VNDataStore source)
         {
             try { 
-                VNDBUtils.SQLTable sqlTable = source.GetTable("PKGRPTDB");
+                SQLTable sqlTable = source.GetTable("PKGRPTDB");
                 if (!sqlTable.FieldExists("ISPATCH"))
                 {
                     string sql = "ALTER TABLE [PKGRPTDB] " + "ADD " + "ISPATCH nvarchar(10)";
