@@ -115,14 +115,14 @@ namespace VNExtConnector
             changedEntities = 0;
             try
             {
-                int totalEntitiesInAllRanges = 0;
+                int totalEntitiesInRange = 0;
                 string outRangeFile = baseExportFilePath + DataRangeFile.FileSuffix(firstInRange, lastInRange);
                 // Create a temp file out of the query 
                 MqEventLog.LogInformation($"{nameof(ESA_EntGrpQuery_DiffPerEntity_VarFiles)}.{nameof(QueryAndTransferRange)}, \nTransfer file:{outRangeFile}\nSQL:{sql}", MqEventLog.EventLogLevel.Debug);
                 DataSet outDS = dsSrc.ExecuteQuery(sql.GetSQL());
                 if (outDS != null && outDS.Tables.Count > 0 && outDS.Tables[0].Rows.Count > 0)
                 {
-                    totalEntitiesInAllRanges = outDS.Tables[0].Rows.Count;
+                    totalEntitiesInRange = outDS.Tables[0].Rows.Count;
                     VNDataTable totalVNData = new VNDataTable(outDS.Tables[0]);
                     // A random suffix keeps the temp file name apart from the range file itself;
                     // 0..9999 does not guarantee it is unique.
@@ -141,7 +141,7 @@ namespace VNExtConnector
                         // keeps only changed rows plus rows whose tSID was not found.
                         totalVNData.CompareAndRemoveUnchanged(dsLast.Tables[0], "tSID", this._excludeColumnsFromComparison, out results);
                         changedEntities = results.ChangedCount;
-                        MqEventLog.LogInformation($"{nameof(ESA_EntGrpQuery_DiffPerEntity_VarFiles)}.{nameof(QueryAndTransferRange)}, Total entities:{totalEntitiesInAllRanges}\nChanged entities: {results.ChangedCount}\nNot found entities: {results.IDsNotFound.Count}\nTransfer file:{outRangeFile}", MqEventLog.EventLogLevel.Debug);
+                        MqEventLog.LogInformation($"{nameof(ESA_EntGrpQuery_DiffPerEntity_VarFiles)}.{nameof(QueryAndTransferRange)}, Total entities:{totalEntitiesInRange}\nChanged entities: {results.ChangedCount}\nNot found entities: {results.IDsNotFound.Count}\nTransfer file:{outRangeFile}", MqEventLog.EventLogLevel.Debug);
                         // An entity that is missing here may have moved into a neighbouring range
                         // since the previous run.
                         if (results.IDsNotFound.Count > 0)
