@@ -8,7 +8,7 @@ using MqCenCore;
 namespace VNExtConnector
 {
     /// <summary>
-    /// /// BLT = Be Like Table. This is the element to define the request for data to the external source. A BLT defines the outside data set. 
+    /// BLT = Be Like Table. This is the element to define the request for data to the external source. A BLT defines the outside data set. 
     ///        + Select statement
     ///        + External database ID
     ///        + Output, local folder to save data
